@@ -38,8 +38,8 @@ namespace RalnoVel.CL
 		/// Start prefixes these with the data folder, so Start is meant to run once per process.
 		/// </summary>
 		static string NEWROLERT_DIR_PATH = "";
-		static string CONFIG_FILE_NAME = "\\config.txt";
-		static string LICENSE_FILE_PATH = "\\license.lsc";
+		static string CONFIG_FILE_NAME = Path.DirectorySeparatorChar + "config.txt";
+		static string LICENSE_FILE_PATH = Path.DirectorySeparatorChar + "license.lsc";
 
 		private const bool DeleteAlertFile = true;
 		private const int SMS_DELAY_INTERVAL = 5000;
@@ -61,7 +61,7 @@ namespace RalnoVel.CL
 		{
 			try
 			{
-				NEWROLERT_DIR_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Newrolert";
+				NEWROLERT_DIR_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + Path.DirectorySeparatorChar + "Newrolert";
 				CONFIG_FILE_NAME = NEWROLERT_DIR_PATH + CONFIG_FILE_NAME;
 				LICENSE_FILE_PATH = NEWROLERT_DIR_PATH + LICENSE_FILE_PATH;
 
@@ -309,6 +309,9 @@ namespace RalnoVel.CL
 				{
 					switch (record.DaysTo)
 					{
+						case "MON":
+							to = DayOfWeek.Monday;
+							break;
 						case "TUE":
 							to = DayOfWeek.Tuesday;
 							break;
@@ -404,14 +407,14 @@ namespace RalnoVel.CL
 
 		private void WriteToFile(string Message)
 		{
-			string path = NEWROLERT_DIR_PATH + "\\Logs";
+			string path = NEWROLERT_DIR_PATH + Path.DirectorySeparatorChar + "Logs";
 			if (!Directory.Exists(path))
 			{
 				Directory.CreateDirectory(path);
 			}
 			// One log per day; the date text depends on the culture, and slashes are replaced so
 			// it can be used in a file name.
-			string filepath = path + "\\ServiceLog_"
+			string filepath = path + Path.DirectorySeparatorChar + "ServiceLog_"
 				+ DateTime.Now.Date.ToShortDateString().Replace('/', '_') + ".txt";
 			if (!File.Exists(filepath))
 			{
@@ -437,12 +440,12 @@ namespace RalnoVel.CL
 		}
 		private void CreateBatchFiles()
 		{
-			string path = NEWROLERT_DIR_PATH + "\\SVC";
+			string path = NEWROLERT_DIR_PATH + Path.DirectorySeparatorChar + "SVC";
 			if (!Directory.Exists(path))
 			{
 				Directory.CreateDirectory(path);
 			}
-			string filepath = path + "\\run.bat";
+			string filepath = path + Path.DirectorySeparatorChar + "run.bat";
 			// Existing batch files are left as they are; run.bat uses the working directory at the
 			// moment it is first created.
 			if (!File.Exists(filepath))
@@ -452,14 +455,14 @@ namespace RalnoVel.CL
 				File.WriteAllText(filepath, cmd);
 			}
 
-			filepath = path + "\\kill.bat";
+			filepath = path + Path.DirectorySeparatorChar + "kill.bat";
 			if (!File.Exists(filepath))
 			{
 				string cmd = "taskkill /f /im " + "NewrolertAgent.exe" + "\r\n";
 
 				File.WriteAllText(filepath, cmd);
 			}
-			filepath = path + "\\srno.bat";
+			filepath = path + Path.DirectorySeparatorChar + "srno.bat";
 			if (!File.Exists(filepath))
 			{
 				string cmd = "wmic bios get serialnumber\r\n";
