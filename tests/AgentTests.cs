@@ -1,0 +1,133 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+// Start sets static paths and the data folder comes from the environment, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RalnoVel.CL.Tests
+{
+	public class AgentTests : IDisposable
+	{
+		string dataFolder = Path.Combine(Path.GetTempPath(), "newrolert_" + Guid.NewGuid().ToString("N"));
+
+		string AgentFolder
+		{
+			get { return Path.Combine(dataFolder, "Newrolert"); }
+		}
+
+		public AgentTests()
+		{
+			Directory.CreateDirectory(AgentFolder);
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(dataFolder, true);
+		}
+
+		internal static Recepients Recepient(string phNo, string daysFrom, string daysTo, string hrsFrom, string hrsTo)
+		{
+			return new Recepients { PhNo = phNo, DaysFrom = daysFrom, DaysTo = daysTo, HrsFrom = hrsFrom, HrsTo = hrsTo };
+		}
+
+		/// <summary>
+		/// Writes the config (none when null) and starts the agent on this test's data folder, after
+		/// putting back the static paths that an earlier Start prefixed.
+		/// </summary>
+		NewrolertAgentService Start(string portName, string alertFile, params Recepients[] recepients)
+		{
+			if (portName != null)
+			{
+				ConfigFileClass config = new ConfigFileClass { PortName = portName, alertConfig = new[] { new AlertFileConfig { alertFileName = alertFile, recepients = recepients } } };
+				File.WriteAllText(Path.Combine(AgentFolder, "config.txt"), JsonSerializer.Serialize(config));
+			}
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataFolder);
+			SetStatic("NEWROLERT_DIR_PATH", "");
+			SetStatic("CONFIG_FILE_NAME", Path.DirectorySeparatorChar + "config.txt");
+			SetStatic("LICENSE_FILE_PATH", Path.DirectorySeparatorChar + "license.lsc");
+			NewrolertAgentService service = new NewrolertAgentService();
+			service.Start();
+			return service;
+		}
+
+		static void SetStatic(string name, string value)
+		{
+			typeof(NewrolertAgentService).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+		}
+
+		string Log()
+		{
+			return File.ReadAllText(Directory.GetFiles(Path.Combine(AgentFolder, "Logs"), "ServiceLog_*.txt").Single());
+		}
+
+		[Fact]
+		public void Start_WithoutLicence_LogsWritesBatchFilesAndSendsNothing()
+		{
+			string alert = Path.Combine(dataFolder, "alert.txt");
+			File.WriteAllText(alert, "pending");
+			using (Start("modem", alert))
+			{
+				Thread.Sleep(1000);
+			}
+			string log = Log();
+			Assert.Contains("SMS agent started", log);
+			Assert.Contains("Product Activation Failed.", log);
+			Assert.DoesNotContain("MsgCount", log);
+			Assert.True(File.Exists(alert));
+			string svc = Path.Combine(AgentFolder, "SVC");
+			Assert.EndsWith("NewrolertAgent.exe\"\r\n", File.ReadAllText(Path.Combine(svc, "run.bat")));
+			Assert.Equal("taskkill /f /im NewrolertAgent.exe\r\n", File.ReadAllText(Path.Combine(svc, "kill.bat")));
+			Assert.Equal("wmic bios get serialnumber\r\n", File.ReadAllText(Path.Combine(svc, "srno.bat")));
+		}
+
+		[Fact]
+		public void Start_WithoutConfig_LogsTheErrorAndThrows()
+		{
+			Assert.Throws<FileNotFoundException>(() => Start(null, null));
+			Assert.Contains("config.txt", Log());
+		}
+
+		/// <summary>
+		/// Needs the modem-line shim preloaded into the test process (see README); the loop is
+		/// entered behind the licence check, through reflection after Start.
+		/// </summary>
+		[Fact]
+		public async Task SendingLoop_TextsEachPartToTheRecipientsScheduledNow_ThenDeletesTheAlert()
+		{
+			string port = Path.Combine(dataFolder, "modem");
+			string outbox = Path.Combine(dataFolder, "outbox.txt");
+			string alert = Path.Combine(dataFolder, "alert.txt");
+			string[] parts = { new string('a', 150), new string('b', 150), new string('c', 20) };
+			File.WriteAllText(alert, string.Concat(parts));
+			Process modem = Process.Start("python3", new[] { Path.Combine(AppContext.BaseDirectory, "gsm_modem.py"), port, outbox });
+			try
+			{
+				Assert.True(SpinWait.SpinUntil(() => File.Exists(port), 10000));
+				string later = ((DateTime.Now.Hour + 1) % 24).ToString();
+				using (NewrolertAgentService service = Start(port, alert, Recepient("9000000001", "ALL", "ALL", "ANY", "ANY"), Recepient("9000000002", "ALL", "ALL", later, later)))
+				{
+					MethodInfo mainThread = typeof(NewrolertAgentService).GetMethod("MainThread", BindingFlags.NonPublic | BindingFlags.Instance);
+					Task loop = Task.Run(() => mainThread.Invoke(service, null));
+					Assert.True(SpinWait.SpinUntil(() => !File.Exists(alert) || loop.IsCompleted, 120000));
+					service.Stop();
+					Assert.Same(loop, await Task.WhenAny(loop, Task.Delay(20000)));
+				}
+				Assert.Equal(parts.Select(part => "+919000000001\t" + part), File.ReadAllLines(outbox));
+				string log = Log();
+				Assert.Contains("MsgCount: 3", log);
+				Assert.Contains("SMS 3/3", log);
+			}
+			finally
+			{
+				modem.Kill();
+			}
+		}
+	}
+}
