@@ -16,15 +16,11 @@ namespace RalnoVel.CL.Tests
 	public class AgentTests : IDisposable
 	{
 		string dataFolder = Path.Combine(Path.GetTempPath(), "newrolert_" + Guid.NewGuid().ToString("N"));
-
-		string AgentFolder
-		{
-			get { return Path.Combine(dataFolder, "Newrolert"); }
-		}
+		string agentFolder;
 
 		public AgentTests()
 		{
-			Directory.CreateDirectory(AgentFolder);
+			agentFolder = Directory.CreateDirectory(Path.Combine(dataFolder, "Newrolert")).FullName;
 		}
 
 		public void Dispose()
@@ -37,16 +33,14 @@ namespace RalnoVel.CL.Tests
 			return new Recepients { PhNo = phNo, DaysFrom = daysFrom, DaysTo = daysTo, HrsFrom = hrsFrom, HrsTo = hrsTo };
 		}
 
-		/// <summary>
-		/// Writes the config (none when null) and starts the agent on this test's data folder, after
-		/// putting back the static paths that an earlier Start prefixed.
-		/// </summary>
+		// Writes the config (none when portName is null), puts back the static paths that an earlier
+		// Start prefixed, and starts the agent on this test's data folder.
 		NewrolertAgentService Start(string portName, string alertFile, params Recepients[] recepients)
 		{
 			if (portName != null)
 			{
 				ConfigFileClass config = new ConfigFileClass { PortName = portName, alertConfig = new[] { new AlertFileConfig { alertFileName = alertFile, recepients = recepients } } };
-				File.WriteAllText(Path.Combine(AgentFolder, "config.txt"), JsonSerializer.Serialize(config));
+				File.WriteAllText(Path.Combine(agentFolder, "config.txt"), JsonSerializer.Serialize(config));
 			}
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataFolder);
 			SetStatic("NEWROLERT_DIR_PATH", "");
@@ -64,7 +58,7 @@ namespace RalnoVel.CL.Tests
 
 		string Log()
 		{
-			return File.ReadAllText(Directory.GetFiles(Path.Combine(AgentFolder, "Logs"), "ServiceLog_*.txt").Single());
+			return File.ReadAllText(Directory.GetFiles(Path.Combine(agentFolder, "Logs"), "ServiceLog_*.txt").Single());
 		}
 
 		[Fact]
@@ -81,7 +75,7 @@ namespace RalnoVel.CL.Tests
 			Assert.Contains("Product Activation Failed.", log);
 			Assert.DoesNotContain("MsgCount", log);
 			Assert.True(File.Exists(alert));
-			string svc = Path.Combine(AgentFolder, "SVC");
+			string svc = Path.Combine(agentFolder, "SVC");
 			Assert.EndsWith("NewrolertAgent.exe\"\r\n", File.ReadAllText(Path.Combine(svc, "run.bat")));
 			Assert.Equal("taskkill /f /im NewrolertAgent.exe\r\n", File.ReadAllText(Path.Combine(svc, "kill.bat")));
 			Assert.Equal("wmic bios get serialnumber\r\n", File.ReadAllText(Path.Combine(svc, "srno.bat")));
@@ -94,10 +88,7 @@ namespace RalnoVel.CL.Tests
 			Assert.Contains("config.txt", Log());
 		}
 
-		/// <summary>
-		/// Needs the modem-line shim preloaded into the test process (see README); the loop is
-		/// entered behind the licence check, through reflection after Start.
-		/// </summary>
+		// Needs the modem-line shim preloaded (see README); enters the loop behind the licence check.
 		[Fact]
 		public async Task SendingLoop_TextsEachPartToTheRecipientsScheduledNow_ThenDeletesTheAlert()
 		{
