@@ -126,9 +126,22 @@ namespace RalnoVel.CL
 				{
 					break;
 				}
-				// The config is re-read on every pass, so edits take effect without a restart.
-				string json = File.ReadAllText(CONFIG_FILE_NAME);
-				ConfigFileClass config = JsonSerializer.Deserialize<ConfigFileClass>(json);
+				ConfigFileClass config;
+				try
+				{
+					// The config is re-read on every pass, so edits take effect without a restart.
+					string json = File.ReadAllText(CONFIG_FILE_NAME);
+					config = JsonSerializer.Deserialize<ConfigFileClass>(json);
+				}
+				catch (Exception ex)
+				{
+					// A config that can't be read, such as one caught in the middle of an edit, is
+					// read again on the next pass.
+					WriteToFile(ex.GetAllMessages());
+					WriteToFile("Config Error: " + CONFIG_FILE_NAME + " " + DateTime.Now);
+					Thread.Sleep(TASK_DELAY_INTERVAL);
+					continue;
+				}
 				if (port.PortName != config.PortName)
 				{
 					// Renaming works here because SendSMS closes the port after every message.
@@ -181,7 +194,19 @@ namespace RalnoVel.CL
 					}
 					foreach (Recepients rep in info.recepients)
 					{
-						if (CheckSchedule(rep))
+						bool scheduled = false;
+						try
+						{
+							scheduled = CheckSchedule(rep);
+						}
+						catch (Exception ex)
+						{
+							// A recipient whose hours are not numbers is skipped; the others still get
+							// the alert.
+							WriteToFile(ex.GetAllMessages());
+							WriteToFile("Schedule Error: " + rep.PhNo + " " + DateTime.Now);
+						}
+						if (scheduled)
 						{
 							int cnt = 0;
 							foreach (string str in MsgStrings)
@@ -402,6 +427,7 @@ namespace RalnoVel.CL
 			catch
 			{
 				WriteToFile("COM Port Error: " + phNo + " " + DateTime.Now);
+				port.Close();
 			}
 		}
 

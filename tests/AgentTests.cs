@@ -56,6 +56,13 @@ namespace RalnoVel.CL.Tests
 			typeof(NewrolertAgentService).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
 		}
 
+		static Process StartModem(string port, string outbox)
+		{
+			Process modem = Process.Start("python3", new[] { Path.Combine(AppContext.BaseDirectory, "gsm_modem.py"), port, outbox });
+			Assert.True(SpinWait.SpinUntil(() => File.Exists(port), 10000));
+			return modem;
+		}
+
 		string Log()
 		{
 			return File.ReadAllText(Directory.GetFiles(Path.Combine(agentFolder, "Logs"), "ServiceLog_*.txt").Single());
@@ -97,15 +104,20 @@ namespace RalnoVel.CL.Tests
 			string alert = Path.Combine(dataFolder, "alert.txt");
 			string[] parts = { new string('a', 150), new string('b', 150), new string('c', 20) };
 			File.WriteAllText(alert, string.Concat(parts));
-			Process modem = Process.Start("python3", new[] { Path.Combine(AppContext.BaseDirectory, "gsm_modem.py"), port, outbox });
+			Process modem = StartModem(port, outbox);
 			try
 			{
-				Assert.True(SpinWait.SpinUntil(() => File.Exists(port), 10000));
 				string later = ((DateTime.Now.Hour + 1) % 24).ToString();
-				using (NewrolertAgentService service = Start(port, alert, Recepient("9000000001", "ALL", "ALL", "ANY", "ANY"), Recepient("9000000002", "ALL", "ALL", later, later)))
+				using (NewrolertAgentService service = Start(port, alert, Recepient("9000000003", "ALL", "ALL", "9am", "5pm"), Recepient("9000000001", "ALL", "ALL", "ANY", "ANY"), Recepient("9000000002", "ALL", "ALL", later, later)))
 				{
+					// The loop first finds the config half-written, as during an edit.
+					string config = Path.Combine(agentFolder, "config.txt");
+					string json = File.ReadAllText(config);
+					File.WriteAllText(config, json.Substring(0, json.Length / 2));
 					MethodInfo mainThread = typeof(NewrolertAgentService).GetMethod("MainThread", BindingFlags.NonPublic | BindingFlags.Instance);
 					Task loop = Task.Run(() => mainThread.Invoke(service, null));
+					Assert.True(SpinWait.SpinUntil(() => Log().Contains("Config Error") || loop.IsCompleted, 10000));
+					File.WriteAllText(config, json);
 					Assert.True(SpinWait.SpinUntil(() => !File.Exists(alert) || loop.IsCompleted, 120000));
 					service.Stop();
 					Assert.Same(loop, await Task.WhenAny(loop, Task.Delay(20000)));
@@ -114,11 +126,36 @@ namespace RalnoVel.CL.Tests
 				string log = Log();
 				Assert.Contains("MsgCount: 3", log);
 				Assert.Contains("SMS 3/3", log);
+				Assert.Contains("Schedule Error: 9000000003", log);
 			}
 			finally
 			{
 				modem.Kill();
 			}
+		}
+
+		// Needs the modem-line shim preloaded; the modem goes away while a message is being written.
+		[Fact]
+		public async Task SendSMS_AfterAFailedWrite_OpensThePortForTheNextMessage()
+		{
+			string port = Path.Combine(dataFolder, "modem");
+			string outbox = Path.Combine(dataFolder, "outbox.txt");
+			MethodInfo sendSMS = typeof(NewrolertAgentService).GetMethod("SendSMS", BindingFlags.NonPublic | BindingFlags.Instance);
+			Process modem = StartModem(port, outbox);
+			using (NewrolertAgentService service = Start(port, null))
+			{
+				Task lost = Task.Run(() => sendSMS.Invoke(service, new object[] { "9000000001", "lost" }));
+				Thread.Sleep(250);
+				modem.Kill();
+				modem.WaitForExit();
+				await lost;
+				File.Delete(port);
+				modem = StartModem(port, outbox);
+				sendSMS.Invoke(service, new object[] { "9000000002", "sent" });
+			}
+			modem.Kill();
+			Assert.Contains("COM Port Error: 9000000001", Log());
+			Assert.Equal(new[] { "+919000000002\tsent" }, File.ReadAllLines(outbox));
 		}
 	}
 }
