@@ -38,7 +38,7 @@ namespace RalnoVel.CL
 		/// Start prefixes these with the data folder, so Start is meant to run once per process.
 		/// </summary>
 		static string NEWROLERT_DIR_PATH = "";
-		static string CONFIG_FILE_NAME = Path.DirectorySeparatorChar + "config.txt";
+		static string CONFIG_FILE_PATH = Path.DirectorySeparatorChar + "config.txt";
 		static string LICENSE_FILE_PATH = Path.DirectorySeparatorChar + "license.lsc";
 
 		private const bool DeleteAlertFile = true;
@@ -62,7 +62,7 @@ namespace RalnoVel.CL
 			try
 			{
 				NEWROLERT_DIR_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + Path.DirectorySeparatorChar + "Newrolert";
-				CONFIG_FILE_NAME = NEWROLERT_DIR_PATH + CONFIG_FILE_NAME;
+				CONFIG_FILE_PATH = NEWROLERT_DIR_PATH + CONFIG_FILE_PATH;
 				LICENSE_FILE_PATH = NEWROLERT_DIR_PATH + LICENSE_FILE_PATH;
 
 				// Logging only works after NEWROLERT_DIR_PATH is set above, because WriteToFile
@@ -71,7 +71,7 @@ namespace RalnoVel.CL
 
 				CreateBatchFiles();//Create batch files to stop and start service 
 
-				string text = File.ReadAllText(CONFIG_FILE_NAME);
+				string text = File.ReadAllText(CONFIG_FILE_PATH);
 
 				ConfigFileClass config = JsonSerializer.Deserialize<ConfigFileClass>(text);
 
@@ -130,7 +130,7 @@ namespace RalnoVel.CL
 				try
 				{
 					// The config is re-read on every pass, so edits take effect without a restart.
-					string json = File.ReadAllText(CONFIG_FILE_NAME);
+					string json = File.ReadAllText(CONFIG_FILE_PATH);
 					config = JsonSerializer.Deserialize<ConfigFileClass>(json);
 				}
 				catch (Exception ex)
@@ -138,7 +138,7 @@ namespace RalnoVel.CL
 					// A config that can't be read, such as one caught in the middle of an edit, is
 					// read again on the next pass.
 					WriteToFile(ex.GetAllMessages());
-					WriteToFile("Config Error: " + CONFIG_FILE_NAME + " " + DateTime.Now);
+					WriteToFile("Config Error: " + CONFIG_FILE_PATH + " " + DateTime.Now);
 					Thread.Sleep(TASK_DELAY_INTERVAL);
 					continue;
 				}

@@ -44,7 +44,7 @@ namespace RalnoVel.CL.Tests
 			}
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataFolder);
 			SetStatic("NEWROLERT_DIR_PATH", "");
-			SetStatic("CONFIG_FILE_NAME", Path.DirectorySeparatorChar + "config.txt");
+			SetStatic("CONFIG_FILE_PATH", Path.DirectorySeparatorChar + "config.txt");
 			SetStatic("LICENSE_FILE_PATH", Path.DirectorySeparatorChar + "license.lsc");
 			NewrolertAgentService service = new NewrolertAgentService();
 			service.Start();
